@@ -279,10 +279,7 @@ namespace main
 
         private void deleteOldLogFiles()
         {
-            String fromDate;
-            DateTime d = DateTime.Now;
-            d = d.AddDays(-10);
-            fromDate = d.ToString("yyyy-MM-dd");
+            String fromDate = DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd");
 
             String[] files = Directory.GetFiles(NxPath.LOG_PATH);
             foreach(String path in files)
