@@ -12,14 +12,14 @@ namespace nxmapper.Tests
 {
     // Runs the built nxmapper.exe under Mono as run.sh does, each test in a folder of its own;
     // the listener on LOGIN_PORT stands for the NxFilter server. One class: the tests share ports.
-    public class JobTests : IDisposable
+    public class ProgramTests : IDisposable
     {
         private readonly String dir = Path.Combine(Path.GetTempPath(), "nxmapper-" + Guid.NewGuid());
         private readonly String stubs;
         private readonly TcpListener server = new TcpListener(IPAddress.Loopback, Global.LOGIN_PORT);
         private readonly List<Process> started = new List<Process>();
 
-        public JobTests()
+        public ProgramTests()
         {
             String bin = AppDomain.CurrentDomain.BaseDirectory;
             stubs = bin;
